@@ -1,0 +1,15 @@
+namespace Brimeto.AuthAPI.View
+{
+  using System.Windows;
+  using System.Windows.Controls;
+
+  public partial class BrimetoAppListing : UserControl
+  {
+    /// <summary> Instantiates the <see cref="BrimetoAppListing"/> </summary>
+    public BrimetoAppListing()
+    {
+      NORRALINResources.InitialiseResources(Resources);
+      InitializeComponent();
+    }
+  }
+}

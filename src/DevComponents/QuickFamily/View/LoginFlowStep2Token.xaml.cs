@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using Brimeto.CoreUtilities;
+
+namespace Brimeto.AuthAPI.View
+{
+    public partial class LoginFlowStep2Token : UserControl
+    {
+        public LoginFlowStep2Token()
+        {
+            NORRALINResources.InitialiseResources(Resources);
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using Brimeto.CoreUtilities;
+
+namespace Brimeto.AuthAPI.View
+{
+    public partial class ReporterFlowStep1Email : UserControl
+    {
+        public ReporterFlowStep1Email()
+        {
+            NORRALINResources.InitialiseResources(Resources);
+            InitializeComponent();
+        }
+    }
+}

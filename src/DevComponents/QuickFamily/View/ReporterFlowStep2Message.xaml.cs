@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using Brimeto.CoreUtilities;
+
+namespace Brimeto.AuthAPI.View
+{
+    public partial class ReporterFlowStep2Message : UserControl
+    {
+        public ReporterFlowStep2Message()
+        {
+            NORRALINResources.InitialiseResources(Resources);
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using Brimeto.CoreUtilities;
+
+namespace Brimeto.AuthAPI.View
+{
+    public partial class ReporterFlowStep3ThankYou : UserControl
+    {
+        public ReporterFlowStep3ThankYou()
+        {
+            NORRALINResources.InitialiseResources(Resources);
+            InitializeComponent();
+        }
+    }
+}
