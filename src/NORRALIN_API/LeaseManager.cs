@@ -13,6 +13,7 @@ using Jose;
 using MaterialDesignThemes.Wpf;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using NLog;
 using PropertyChanged;
 using System.Net.Http;
 using Brimeto.Utils;
@@ -67,11 +68,11 @@ namespace Brimeto.AuthAPI
         public string Version { get => _version; private set { if (!System.String.Equals(_version, value, StringComparison.Ordinal)) { _version = value; } } }
         public LeaseState LeaseState { get => _leaseState; private set { if (!Equals(_leaseState, value)) { _leaseState = value; } } }
         public bool LicenseChecked { get => _licenseChecked; protected set { if (_licenseChecked != value) { _licenseChecked = value; } } }
-        public NORRALINApplication Application { get => _application; internal set { if (!System.Equals(_application, value)) { _application = value; } } }
-        public AppHelpEntry ActiveAppHelp { get => _activeHelp; set { if (!System.Equals(_activeHelp, value)) { _activeHelp = value; } } }
-        public ObservableCollection<AppHelpEntry> MutableAppHelpEntries { get => _mutableAppHelpEntries; private set { if (!System.Equals(_mutableAppHelpEntries, value)) { _mutableAppHelpEntries = value; } } }
-        public ReadOnlyObservableCollection<AppHelpEntry> AppHelpEntries { get => _appHelpEntries; private set { if (!System.Equals(_appHelpEntries, value)) { _appHelpEntries = value; } } }
-        private List<AppHelpEntry> GenericAppHelpEntries { get => _genericAppHelpEntries; set { if (!System.Equals(_genericAppHelpEntries, value)) { _genericAppHelpEntries = value; } } }
+        public NORRALINApplication Application { get => _application; internal set { if (!Equals(_application, value)) { _application = value; } } }
+        public AppHelpEntry ActiveAppHelp { get => _activeHelp; set { if (!Equals(_activeHelp, value)) { _activeHelp = value; } } }
+        public ObservableCollection<AppHelpEntry> MutableAppHelpEntries { get => _mutableAppHelpEntries; private set { if (!Equals(_mutableAppHelpEntries, value)) { _mutableAppHelpEntries = value; } } }
+        public ReadOnlyObservableCollection<AppHelpEntry> AppHelpEntries { get => _appHelpEntries; private set { if (!Equals(_appHelpEntries, value)) { _appHelpEntries = value; } } }
+        private List<AppHelpEntry> GenericAppHelpEntries { get => _genericAppHelpEntries; set { if (!Equals(_genericAppHelpEntries, value)) { _genericAppHelpEntries = value; } } }
 
         public AppHelpEntry ResetAppHelpEntries(IEnumerable<AppHelpEntry> customAppHelpEntries = null, AppHelpEntry activeHelpEntry = null)
         {
@@ -100,12 +101,12 @@ namespace Brimeto.AuthAPI
 
         private Dictionary<string, string> _mutableCapabilityChecks = new Dictionary<string, string>();
         private ReadOnlyDictionary<string, string> _capabilityChecks;
-        private Dictionary<string, string> MutableCapabilityChecks { get => _mutableCapabilityChecks; set { if (!System.Equals(_mutableCapabilityChecks, value)) { _mutableCapabilityChecks = value; } } }
-        public ReadOnlyDictionary<string, string> CapabilityChecks { get => _capabilityChecks; private set { if (!System.Equals(_capabilityChecks, value)) { _capabilityChecks = value; } } }
+        private Dictionary<string, string> MutableCapabilityChecks { get => _mutableCapabilityChecks; set { if (!Equals(_mutableCapabilityChecks, value)) { _mutableCapabilityChecks = value; } } }
+        public ReadOnlyDictionary<string, string> CapabilityChecks { get => _capabilityChecks; private set { if (!Equals(_capabilityChecks, value)) { _capabilityChecks = value; } } }
 
         public string PubKeyString { get => _pubKeyString; private set { if (!System.String.Equals(_pubKeyString, value, StringComparison.Ordinal)) { _pubKeyString = value; } } }
-        private RSACryptoServiceProvider PubKey { get => _pubKey; set { if (!System.Equals(_pubKey, value)) { _pubKey = value; } } }
-        private JObject PubKeyObject { get => _pubKeyObj; set { if (!System.Equals(_pubKeyObj, value)) { _pubKeyObj = value; } } }
+        private RSACryptoServiceProvider PubKey { get => _pubKey; set { if (!Equals(_pubKey, value)) { _pubKey = value; } } }
+        private JObject PubKeyObject { get => _pubKeyObj; set { if (!Equals(_pubKeyObj, value)) { _pubKeyObj = value; } } }
 
         [Obsolete("WindowTitle is deprecated in lieu of newer WPF interfaces")]
         public string WindowTitle
@@ -382,7 +383,7 @@ namespace Brimeto.AuthAPI
         public int LocalExecutions { get => GetCounter(@"LocalExecutions"); set { if (LocalExecutions != value) { Settings.SetProductSetting(@"LocalExecutions", value.ToString()); } } }
 
         private RegistryHelper _settings;
-        public RegistryHelper Settings { get => _settings; private set { if (!System.Equals(_settings, value)) { _settings = value; } } }
+        public RegistryHelper Settings { get => _settings; private set { if (!Equals(_settings, value)) { _settings = value; } } }
 
         public string BundleDirectory => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"Autodesk", @"ApplicationPlugins", $"{Name}.bundle");
     }

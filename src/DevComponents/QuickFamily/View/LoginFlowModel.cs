@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using Brimeto.CoreUtilities;
-using Brimeto.UpdateSystem;
 using Newtonsoft.Json.Linq;
 
 namespace Brimeto.AuthAPI.View

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Windows.Controls;
 using Brimeto.CoreUtilities;
-using Brimeto.UpdateSystem;
 using PropertyChanged;
 
 namespace Brimeto.AuthAPI.View

@@ -1,0 +1,18 @@
+namespace Brimeto.AuthAPI.View
+{
+    public enum LoginFlowState
+    {
+        Processing,
+        Email,
+        Token,
+        Finished,
+    }
+
+    public enum TrialFlowState
+    {
+        Processing,
+        Active,
+        Available,
+        NotAvailable,
+    }
+}
