@@ -14,6 +14,7 @@ using System.Windows.Media;
 using Brimeto.AuthAPI.View;
 using Brimeto.Utils;
 using MaterialDesignThemes.Wpf;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using PropertyChanged;
@@ -120,8 +121,8 @@ namespace Brimeto.AuthAPI
                 {
                     status = await wc.DownloadStringTaskAsync(FormURL("/status/", true));
                 }
-                LicensingProduct.SetProductSetting(StatusSetting, status);
                 ApplyStatus(JObject.Parse(status), true);
+                LicensingProduct.SetProductSetting(StatusSetting, status);
                 foreach (var leaseManager in _leaseManagers.Where(lm => lm.Application != null).ToList())
                 {
                     leaseManager.Application.AppNeedsUpdate = IsOlder(leaseManager.Version, (await leaseManager.LatestVersion())?.Version);
@@ -180,7 +181,7 @@ namespace Brimeto.AuthAPI
             return await PostForm("/request_token/", new NameValueCollection { { "email", email } }) ?? new JObject();
         }
 
-        /// <summary> Signs in with the mailed token; null when the service can't be reached </summary>
+        /// <summary> Signs in with the mailed token; null when the service can't be reached or gives no JSON object </summary>
         public async Task<JToken> AttemptLogin(string email, string token)
         {
             var answer = await PostForm("/login/", new NameValueCollection { { "email", email }, { "token", token } });
@@ -210,9 +211,9 @@ namespace Brimeto.AuthAPI
                     return JObject.Parse(Encoding.UTF8.GetString(answer));
                 }
             }
-            catch (WebException wex)
+            catch (Exception ex) when (ex is WebException || ex is JsonReaderException)
             {
-                Logger.Warn(wex, "No answer for {Path}", path);
+                Logger.Warn(ex, "No answer for {Path}", path);
                 return null;
             }
             finally

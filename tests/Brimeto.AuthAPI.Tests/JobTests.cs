@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading.Tasks;
 using Brimeto.AuthAPI.View;
 using Brimeto.Utils;
@@ -33,9 +35,36 @@ namespace Brimeto.AuthAPI.Tests
             return Status.RegisterApp(PaidAppUuid, "QuickFamily", version, null);
         }
 
-        private async Task WithServiceUnreachable(Func<Task> action)
+        private Task WithServiceUnreachable(Func<Task> action)
         {
-            UserStatus.LicensingProduct.SetProductSetting("LicensingURL", UnusedUrl());
+            return WithServiceAt(UnusedUrl(), action);
+        }
+
+        /// <summary> The service address on a server of this machine (a proxy, say) that answers each request with a page, not JSON </summary>
+        private async Task WithServiceAnsweringAPage(Func<Task> action)
+        {
+            string url = UnusedUrl();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url + "/");
+                listener.Start();
+                _ = Task.Run(async () =>
+                {
+                    byte[] page = Encoding.UTF8.GetBytes("<html><body>Maintenance</body></html>");
+                    while (true)
+                    {
+                        var response = (await listener.GetContextAsync()).Response;
+                        response.OutputStream.Write(page, 0, page.Length);
+                        response.Close();
+                    }
+                });
+                await WithServiceAt(url, action);
+            }
+        }
+
+        private async Task WithServiceAt(string url, Func<Task> action)
+        {
+            UserStatus.LicensingProduct.SetProductSetting("LicensingURL", url);
             try
             {
                 await action();
@@ -47,7 +76,7 @@ namespace Brimeto.AuthAPI.Tests
         }
 
         [Fact]
-        public async Task SignInWithTheMailedTokenFillsTheAppsAndAWrongTokenSignsNobodyIn()
+        public async Task SignInWithTheMailedTokenFillsTheAppsAndAWrongTokenOrAPageForAnAnswerChangesNothing()
         {
             await _service.SignIn();
             UserStatus.LicensingProduct.SetProductSetting("Session", "forgotten");
@@ -67,6 +96,15 @@ namespace Brimeto.AuthAPI.Tests
             Assert.True(Status.HasBeenInitialised);
             Assert.False(Status.ReadFromRegistry);
             Assert.Equal(_service.ServiceUrl + "/api/status/", Status.FormURL("/status/", true));
+
+            await WithServiceAnsweringAPage(async () =>
+            {
+                Assert.True((await Status.RequestToken(Email))["generated_token"].IsNullOrEmpty());
+                Assert.Null(await Status.AttemptLogin(Email, "ANY12345"));
+                await Status.Update();
+            });
+            Assert.Equal(2, Status.Apps.Count);
+            Assert.Equal(2, JObject.Parse(UserStatus.LicensingProduct.GetProductSetting("Status"))["apps"].Count());
         }
 
         [Fact]

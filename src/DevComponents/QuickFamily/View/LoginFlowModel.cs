@@ -217,6 +217,8 @@ namespace Brimeto.AuthAPI.View
 
                 if (!res["generated_token"].IsNullOrEmpty() && (bool)res["generated_token"])
                     Status = LoginFlowState.Token;
+                else
+                    Status = LoginFlowState.Email;
             }
 
             IsEnabled = true;
