@@ -1,6 +1,5 @@
 namespace Brimeto.AuthAPI.View
 {
-  using System.Windows;
   using System.Windows.Controls;
 
   public partial class BrimetoAppListing : UserControl

@@ -2,8 +2,6 @@ namespace Brimeto.AuthAPI.View
 {
   using System;
   using System.Windows;
-  using System.Windows.Controls;
-  using System.Reflection;
   using System.Collections.Generic;
 
   /// <summary> Provide static methods to handle resource dictionaries within Brimeto assembly. </summary>

@@ -2,9 +2,6 @@ namespace Brimeto.AuthAPI.View
 {
   using System.Windows;
 
-  using PropertyChanged;
-  using View;
-
   /// <summary> NORRALIN design implementation of <seealso cref="ICMLView{T}"/> </summary>
   /// <typeparam name="T"> The View Model for the View </typeparam>
   public class NORRALINDummyModalView<T> : ICMLView<T>

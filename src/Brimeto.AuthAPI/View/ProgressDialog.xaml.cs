@@ -1,10 +1,6 @@
 namespace Brimeto.AuthAPI.View
 {
-  using System.Windows;
-  using System.Windows.Controls;
   using MaterialDesignExtensions.Controls;
-
-  using View;
 
   /// <summary> Brimeto composite ProgressDialog </summary>
   public partial class ProgressDialog : MaterialWindow

@@ -1,7 +1,6 @@
 namespace Brimeto.AuthAPI.View
 {
   using System;
-  using PropertyChanged;
 
   /// <summary> Brimeto-Licensing major model to communicate progress </summary>
   /// <seealso cref="System.ComponentModel.INotifyPropertyChanged" />

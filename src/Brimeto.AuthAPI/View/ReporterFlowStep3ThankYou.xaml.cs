@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Brimeto.CoreUtilities;
 
 namespace Brimeto.AuthAPI.View
 {

@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using System.Windows.Controls;
-using Brimeto.CoreUtilities;
 using PropertyChanged;
 
 namespace Brimeto.AuthAPI.View
