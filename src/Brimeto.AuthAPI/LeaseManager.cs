@@ -135,15 +135,14 @@ namespace Brimeto.AuthAPI
             {
                 if (AppHelpEntries == null) AppHelpEntries = new ReadOnlyObservableCollection<AppHelpEntry>(MutableAppHelpEntries);
                 GenericAppHelpEntries.Clear();
-                AppHelpEntry NeedHelp = new AppHelpEntry
+                GenericAppHelpEntries.Add(new AppHelpEntry
                 {
                     Icon = PackIconKind.LifebuoyCircle,
                     ToolTip = Texts.NeedHelpToolTip,
                     Title = Texts.NeedHelp,
                     Action = () => UserStatus.Status.AppNeedHelpCommand.Execute(Application),
-                };
-                GenericAppHelpEntries.Add(NeedHelp);
-                AppHelpEntry Docs = new AppHelpEntry
+                });
+                GenericAppHelpEntries.Add(new AppHelpEntry
                 {
                     Icon = PackIconKind.DocTextOutline,
                     ToolTip = Texts.DocsToolTip,
@@ -158,8 +157,7 @@ namespace Brimeto.AuthAPI
                         }
                         UserStatus.Status.OpenSSOUrlCommand.Execute(docsUrl);
                     },
-                };
-                GenericAppHelpEntries.Add(Docs);
+                });
                 ResetAppHelpEntries();
             }
             catch
@@ -381,19 +379,19 @@ namespace Brimeto.AuthAPI
         private RegistryHelper _settings;
         public RegistryHelper Settings { get => _settings; private set { if (!Equals(_settings, value)) { _settings = value; } } }
 
-        public string BundleDirectory => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), @"Autodesk", @"ApplicationPlugins", $"{Name}.bundle");
+        public string BundleDirectory => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), @"Autodesk", @"ApplicationPlugins", $"{Name}.bundle");
     }
 
     [NLog.LayoutRenderers.LayoutRenderer("norralin-assembly-context")]
     public class NORRALINAssemblyContext : NLog.LayoutRenderers.LayoutRenderer
     {
-        protected override void Append(System.Text.StringBuilder builder, NLog.LogEventInfo logEvent)
+        protected override void Append(StringBuilder builder, LogEventInfo logEvent)
         {
             builder.AppendLine().AppendLine("--------------------").AppendLine();
             builder.AppendLine("[Host app Info]");
             builder.AppendLine(GetHostAppInfo());
             builder.AppendLine().AppendLine("--------------------").AppendLine();
-            var thisAssem = System.Reflection.Assembly.GetExecutingAssembly();
+            var thisAssem = Assembly.GetExecutingAssembly();
             builder.AppendLine("[Assembly Info]");
             builder.AppendLine().AppendLine("--------------------").AppendLine();
 
@@ -416,10 +414,10 @@ namespace Brimeto.AuthAPI
         {
             var asem = Assembly.GetEntryAssembly()?.GetName();
             if (asem != null) return FormatAssembly(asem);
-            return FormatAssembly(System.Reflection.Assembly.GetAssembly(typeof(Autodesk.Revit.ApplicationServices.ControlledApplication))?.GetName());
+            return FormatAssembly(Assembly.GetAssembly(typeof(Autodesk.Revit.ApplicationServices.ControlledApplication))?.GetName());
         }
 
-        internal static string FormatAssembly(System.Reflection.AssemblyName assem)
+        internal static string FormatAssembly(AssemblyName assem)
         {
             return assem == null ? "???" : $"{assem.FullName}";
         }
@@ -428,15 +426,15 @@ namespace Brimeto.AuthAPI
     public class NORRALINLoggerManager
     {
         public static string AppName = "unknown";
-        static readonly Lazy<NLog.LogFactory> _instance = new Lazy<NLog.LogFactory>(BuildLogFactory);
+        static readonly Lazy<LogFactory> _instance = new Lazy<LogFactory>(BuildLogFactory);
 
-        public static NLog.LogFactory Instance => _instance.Value;
+        public static LogFactory Instance => _instance.Value;
 
-        static NLog.LogFactory BuildLogFactory()
+        static LogFactory BuildLogFactory()
         {
-            var thisAssem = System.Reflection.Assembly.GetExecutingAssembly();
+            var thisAssem = Assembly.GetExecutingAssembly();
             var assemblyInfo = NORRALINAssemblyContext.FormatAssembly(thisAssem.GetName());
-            var logFac = NLog.LogManager.Setup().SetupExtensions(ext =>
+            var logFac = LogManager.Setup().SetupExtensions(ext =>
                 ext.RegisterLayoutRenderer<NORRALINAssemblyContext>()
             ).LoadConfiguration(builder =>
             {
@@ -461,14 +459,14 @@ namespace Brimeto.AuthAPI
             return logFac;
         }
 
-        public static string AppLogDir => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Brimeto", "Logs", AppName);
+        public static string AppLogDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Brimeto", "Logs", AppName);
         public static string AppLogFileName => Path.Combine(AppLogDir, $"{AppName}_${{shortdate}}.log");
         public static void SetupLogger(string appName)
         {
             AppName = appName;
         }
 
-        public static NLog.Logger ClassLogger()
+        public static Logger ClassLogger()
         {
             var method = new StackTrace().GetFrame(4).GetMethod();
             var className = method.DeclaringType.FullName;

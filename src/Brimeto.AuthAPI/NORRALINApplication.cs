@@ -33,7 +33,7 @@ namespace Brimeto.AuthAPI
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private bool matchesFilter = true;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        private Newtonsoft.Json.Linq.JObject jsonApp = null;
+        private JObject jsonApp = null;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private string name;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
@@ -85,7 +85,7 @@ namespace Brimeto.AuthAPI
             Urls = new ReadOnlyDictionary<string, string>(MutableUrls);
             InstallInformation = new AppInstallInformation(uuid: this.Uuid, name: this.Uuid);
         }
-        internal Newtonsoft.Json.Linq.JObject JsonApp
+        internal JObject JsonApp
         {
             get => jsonApp; set
             {
@@ -482,7 +482,6 @@ namespace Brimeto.AuthAPI
             get
             {
                 int daysLeft = DaysLeft;
-                var PackIconType = typeof(PackIconKind);
                 switch (Progress)
                 {
                     case LicenseProgressStatus.GetInTouch:
@@ -498,7 +497,7 @@ namespace Brimeto.AuthAPI
                         }
                         try
                         {
-                            return (PackIconKind)Enum.Parse(PackIconType, $"Number{daysLeft}Circle");
+                            return (PackIconKind)Enum.Parse(typeof(PackIconKind), $"Number{daysLeft}Circle");
                         }
                         catch
                         {
@@ -520,7 +519,7 @@ namespace Brimeto.AuthAPI
                             }
                             try
                             {
-                                return (PackIconKind)Enum.Parse(PackIconType, $"CircleSlice{circleChangeValue}");
+                                return (PackIconKind)Enum.Parse(typeof(PackIconKind), $"CircleSlice{circleChangeValue}");
                             }
                             catch
                             {
@@ -533,7 +532,7 @@ namespace Brimeto.AuthAPI
 
         public void Clean()
         {
-            this.UpdateFromJson(Newtonsoft.Json.Linq.JObject.FromObject(new Dictionary<string, string>
+            this.UpdateFromJson(JObject.FromObject(new Dictionary<string, string>
             {
                 { "name", this.Name },
                 { "uuid", this.Uuid },

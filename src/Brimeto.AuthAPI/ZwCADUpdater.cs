@@ -29,12 +29,11 @@ namespace Brimeto.AuthAPI
           {
             var cadVerKey = zwSolKey.OpenSubKey(cadVerName);
             if (cadVerKey == null) continue;
-            var tupl = new Tuple<string, string, string>(
+            result.Add(new Tuple<string, string, string>(
               subKeyName,
               cadVerName,
               String.Format("{0}/{1}/{2}", cadKey, subKeyName, cadVerName)
-            );
-            result.Add(tupl);
+            ));
           }
         }
       }
@@ -70,8 +69,8 @@ namespace Brimeto.AuthAPI
           // Write values into Registry
           const int LOAD_WHENIDLE = 2;
           const int MANAGED_DOT_NET = 1;
-          zwpRegKey.SetValue("LOADCTRLS", (object)LOAD_WHENIDLE, RegistryValueKind.DWord);
-          zwpRegKey.SetValue("MANAGED", (object)MANAGED_DOT_NET, RegistryValueKind.DWord);
+          zwpRegKey.SetValue("LOADCTRLS", LOAD_WHENIDLE, RegistryValueKind.DWord);
+          zwpRegKey.SetValue("MANAGED", MANAGED_DOT_NET, RegistryValueKind.DWord);
           zwpRegKey.SetValue("DESCRIPTION", description, RegistryValueKind.String);
           zwpRegKey.SetValue("LOADER", zwpdlllocation, RegistryValueKind.String);
         }

@@ -12,9 +12,9 @@ namespace Brimeto.AuthAPI.View
     {
       get
       {
-        if (string.IsNullOrWhiteSpace(_ass))
-          _ass = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
-        return _ass;
+        if (string.IsNullOrWhiteSpace(_assemblyName))
+          _assemblyName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+        return _assemblyName;
       }
     }
 
@@ -47,12 +47,12 @@ namespace Brimeto.AuthAPI.View
       if (_theme == null)
       {
         _theme = GetResourceDictionary("View/BrimetoTheme.xaml");
-        var pths = new string[] {
+        var paths = new string[] {
           "View/WPFConverters.xaml",
           "View/BrimetoThemeColours.xaml",
           "View/BrimetoThemeStyles.xaml",
         };
-        foreach (var p in pths)
+        foreach (var p in paths)
           _theme.MergedDictionaries.Add(GetResourceDictionary(p));
       }
       return _theme;
@@ -72,7 +72,7 @@ namespace Brimeto.AuthAPI.View
 
 
     private static ResourceDictionary _theme = null;
-    private static string _ass = null;
+    private static string _assemblyName = null;
     private static Dictionary<string, ResourceDictionary> _cache = new Dictionary<string, ResourceDictionary>();
   }
 }

@@ -117,7 +117,7 @@ namespace Brimeto.AuthAPI.View
             get { return _consentSendData; }
             set
             {
-                if (Nullable.Equals(_consentSendData, (bool?)value)) return;
+                if (Nullable.Equals(_consentSendData, value)) return;
                 _consentSendData = value;
                 OnPropertyChanged(nameof(AllowSending));
                 OnPropertyChanged(nameof(ConsentSendData));
@@ -129,7 +129,7 @@ namespace Brimeto.AuthAPI.View
             get { return _acceptPrivacyPolicy; }
             set
             {
-                if (Nullable.Equals(_acceptPrivacyPolicy, (bool?)value)) return;
+                if (Nullable.Equals(_acceptPrivacyPolicy, value)) return;
                 _acceptPrivacyPolicy = value;
                 OnPropertyChanged(nameof(AllowSending));
                 OnPropertyChanged(nameof(AcceptPrivacyPolicy));
