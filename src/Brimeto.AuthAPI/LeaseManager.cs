@@ -412,8 +412,8 @@ namespace Brimeto.AuthAPI
 
         internal static string GetHostAppInfo()
         {
-            var asem = Assembly.GetEntryAssembly()?.GetName();
-            if (asem != null) return FormatAssembly(asem);
+            var entryAssemblyName = Assembly.GetEntryAssembly()?.GetName();
+            if (entryAssemblyName != null) return FormatAssembly(entryAssemblyName);
             return FormatAssembly(Assembly.GetAssembly(typeof(Autodesk.Revit.ApplicationServices.ControlledApplication))?.GetName());
         }
 

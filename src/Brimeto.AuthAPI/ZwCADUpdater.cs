@@ -52,27 +52,27 @@ namespace Brimeto.AuthAPI
       // Iterate through all ZwCAD Plugins specified in Model
       foreach (JToken jt in (JArray)jsonApp["zwcad_plugins"])
       {
-        JObject zwpjo = jt as JObject;
-        if (zwpjo == null) continue;
+        JObject pluginJson = jt as JObject;
+        if (pluginJson == null) continue;
         // Check JSON structure validity
         var attribs = new string[] { "name", "dll" };
-        if (attribs.Any(x => !zwpjo.ContainsKey(x))) continue;
-        string zwpname = (string)zwpjo["name"];
-        string zwpdll = (string)zwpjo["dll"];
+        if (attribs.Any(x => !pluginJson.ContainsKey(x))) continue;
+        string pluginName = (string)pluginJson["name"];
+        string pluginDll = (string)pluginJson["dll"];
         foreach (var cadver in zwCadVers)
         {
-          var zwpkey = String.Format("{0}/Applications/{1}", cadver.Item3, zwpname);
-          var zwpRegKey = RegistryHelper.GetRegistryKey(zwpkey, true);
+          var pluginKey = String.Format("{0}/Applications/{1}", cadver.Item3, pluginName);
+          var pluginRegKey = RegistryHelper.GetRegistryKey(pluginKey, true);
           // Dll IS present in bundle for this CAD version?
-          var zwpdlllocation = Path.Combine(bundleDir, "Contents", "Windows", String.Format("zwcad{0}", cadver.Item1), zwpdll);
-          if (!File.Exists(zwpdlllocation)) continue;
+          var pluginDllLocation = Path.Combine(bundleDir, "Contents", "Windows", String.Format("zwcad{0}", cadver.Item1), pluginDll);
+          if (!File.Exists(pluginDllLocation)) continue;
           // Write values into Registry
           const int LOAD_WHENIDLE = 2;
           const int MANAGED_DOT_NET = 1;
-          zwpRegKey.SetValue("LOADCTRLS", LOAD_WHENIDLE, RegistryValueKind.DWord);
-          zwpRegKey.SetValue("MANAGED", MANAGED_DOT_NET, RegistryValueKind.DWord);
-          zwpRegKey.SetValue("DESCRIPTION", description, RegistryValueKind.String);
-          zwpRegKey.SetValue("LOADER", zwpdlllocation, RegistryValueKind.String);
+          pluginRegKey.SetValue("LOADCTRLS", LOAD_WHENIDLE, RegistryValueKind.DWord);
+          pluginRegKey.SetValue("MANAGED", MANAGED_DOT_NET, RegistryValueKind.DWord);
+          pluginRegKey.SetValue("DESCRIPTION", description, RegistryValueKind.String);
+          pluginRegKey.SetValue("LOADER", pluginDllLocation, RegistryValueKind.String);
         }
       }
     }
