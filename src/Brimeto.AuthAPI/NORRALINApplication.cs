@@ -680,20 +680,27 @@ namespace Brimeto.AuthAPI
             {
                 string configUrl = GetConfigURL(name);
                 string tempDownloadPath = Path.GetTempFileName();
-                Logger.Debug("Downloading Config {ConfigName} [{ConfigVersion}]", name, version);
-                await wc.DownloadFileTaskAsync(configUrl, tempDownloadPath);
-                Logger.Debug("Downloaded Config {ConfigName} [{ConfigVersion}]", name, version);
-                string destinationFolder = SpecificAppConfigFolder(name);
-                if (Directory.Exists(destinationFolder))
-                    Directory.Delete(destinationFolder, true);
-                if (File.Exists(destinationFolder))
-                    File.Delete(destinationFolder);
-                Directory.CreateDirectory(destinationFolder);
-                Logger.Debug("Extracting Config {ConfigName} [{ConfigVersion}]", name, version);
-                ZipFile.ExtractToDirectory(tempDownloadPath, destinationFolder);
-                Logger.Debug("Extracted Config {ConfigName} [{ConfigVersion}]", name, version);
-                File.WriteAllText(SpecificAppConfigVersionFile(name), version);
-                Logger.Debug("Wrote Config Version{ConfigName} [{ConfigVersion}]", name, version);
+                try
+                {
+                    Logger.Debug("Downloading Config {ConfigName} [{ConfigVersion}]", name, version);
+                    await wc.DownloadFileTaskAsync(configUrl, tempDownloadPath);
+                    Logger.Debug("Downloaded Config {ConfigName} [{ConfigVersion}]", name, version);
+                    string destinationFolder = SpecificAppConfigFolder(name);
+                    if (Directory.Exists(destinationFolder))
+                        Directory.Delete(destinationFolder, true);
+                    if (File.Exists(destinationFolder))
+                        File.Delete(destinationFolder);
+                    Directory.CreateDirectory(destinationFolder);
+                    Logger.Debug("Extracting Config {ConfigName} [{ConfigVersion}]", name, version);
+                    ZipFile.ExtractToDirectory(tempDownloadPath, destinationFolder);
+                    Logger.Debug("Extracted Config {ConfigName} [{ConfigVersion}]", name, version);
+                    File.WriteAllText(SpecificAppConfigVersionFile(name), version);
+                    Logger.Debug("Wrote Config Version{ConfigName} [{ConfigVersion}]", name, version);
+                }
+                finally
+                {
+                    File.Delete(tempDownloadPath);
+                }
             }
         }
         private async Task<Dictionary<string, string>> GetAvailableConfigs()

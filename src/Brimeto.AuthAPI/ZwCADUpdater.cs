@@ -16,18 +16,18 @@ namespace Brimeto.AuthAPI
     {
       var result = new List<Tuple<string, string, string>>();
       var cadKey = "Software/ZWSOFT/ZWCAD";
-      var regKey = RegistryHelper.GetRegistryKey(cadKey, false);
+      using var regKey = RegistryHelper.GetRegistryKey(cadKey, false);
       if (regKey != null)
       {
         string[] subKeyNames = regKey.GetSubKeyNames();
         foreach (var subKeyName in subKeyNames)
         {
-          var zwSolKey = regKey.OpenSubKey(subKeyName);
+          using var zwSolKey = regKey.OpenSubKey(subKeyName);
           if (zwSolKey == null) continue;
           string[] cadVerNames = zwSolKey.GetSubKeyNames();
           foreach (var cadVerName in cadVerNames)
           {
-            var cadVerKey = zwSolKey.OpenSubKey(cadVerName);
+            using var cadVerKey = zwSolKey.OpenSubKey(cadVerName);
             if (cadVerKey == null) continue;
             result.Add(new Tuple<string, string, string>(
               subKeyName,
@@ -62,7 +62,7 @@ namespace Brimeto.AuthAPI
         foreach (var cadver in zwCadVers)
         {
           var pluginKey = String.Format("{0}/Applications/{1}", cadver.Item3, pluginName);
-          var pluginRegKey = RegistryHelper.GetRegistryKey(pluginKey, true);
+          using var pluginRegKey = RegistryHelper.GetRegistryKey(pluginKey, true);
           // Dll IS present in bundle for this CAD version?
           var pluginDllLocation = Path.Combine(bundleDir, "Contents", "Windows", String.Format("zwcad{0}", cadver.Item1), pluginDll);
           if (!File.Exists(pluginDllLocation)) continue;

@@ -233,7 +233,9 @@ namespace Brimeto.AuthAPI.Tests
             string settingsFile = Path.Combine(app.SpecificAppConfigFolder("Standard"), "settings.json");
             string zip = Path.Combine(_service.DataDirectory, "configs", PaidAppUuid, "Standard.zip");
 
+            var tempFiles = Directory.GetFiles(Path.GetTempPath());
             var configs = await app.SyncConfigs();
+            Assert.Empty(Directory.GetFiles(Path.GetTempPath()).Except(tempFiles));
             string firstVersion = Assert.Single(configs, config => config.Key == "Standard").Value;
             Assert.Contains("\"mm\"", File.ReadAllText(settingsFile));
 
